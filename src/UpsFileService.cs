@@ -71,12 +71,11 @@ namespace BK3UpsEditor
 
             // Copy header and update the length fields BK-3 stores as big-endian values.
             byte[] header = (byte[])HeaderBytes.Clone();
-			// checked raises an OverflowException before the output file is opened; three songs
-			// write 3756 at offset 20 and 3 at offset 24.
-			WriteBigEndianInt32(header, 20, checked(list.Count * RecordSize)); // total record bytes
+            // checked raises an OverflowException before the output file is opened; three songs
+            // write 3756 at offset 20 and 3 at offset 24.
+            WriteBigEndianInt32(header, 20, checked(list.Count * RecordSize)); // total record bytes
             WriteBigEndianInt32(header, 24, list.Count);
-			
-			
+
             using var stream = new FileStream(path, FileMode.Create, FileAccess.Write);
             stream.Write(header, 0, header.Length);
 
@@ -88,17 +87,16 @@ namespace BK3UpsEditor
                 stream.Write(song.Data, 0, song.Data.Length);
             }
         }
-		
-		
-		private static void WriteBigEndianInt32(byte[] buffer, int offset, int value)
-		{
-			buffer[offset + 0] = (byte)((value >> 24) & 0xFF);
-			buffer[offset + 1] = (byte)((value >> 16) & 0xFF);
-			buffer[offset + 2] = (byte)((value >> 8) & 0xFF);
-			buffer[offset + 3] = (byte)(value & 0xFF);
-		}
-		
-		public static string ReadSongName(byte[] record)
+
+        private static void WriteBigEndianInt32(byte[] buffer, int offset, int value)
+        {
+            buffer[offset + 0] = (byte)((value >> 24) & 0xFF);
+            buffer[offset + 1] = (byte)((value >> 16) & 0xFF);
+            buffer[offset + 2] = (byte)((value >> 8) & 0xFF);
+            buffer[offset + 3] = (byte)(value & 0xFF);
+        }
+
+        public static string ReadSongName(byte[] record)
         {
             var nameBytes = new byte[NameLength];
             Array.Copy(record, NameOffset, nameBytes, 0, NameLength);
